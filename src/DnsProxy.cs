@@ -57,7 +57,7 @@ namespace BrateLin.WebProtect {
     public event System.Action<string> OnError;
 
     // Always-on public fallbacks guarantee resolution when the primary upstream doesn't answer.
-    private static readonly IPEndPoint[] FallbackResolvers = new IPEndPoint[] {
+    public IPEndPoint[] FallbackResolvers = new IPEndPoint[] {
       new IPEndPoint(IPAddress.Parse("1.1.1.1"), 53),
       new IPEndPoint(IPAddress.Parse("8.8.8.8"), 53),
     };

@@ -34,7 +34,7 @@ namespace BrateLin.WebProtect {
     }
 
 
-    private static string BackupPath() {
+    internal static string BackupPath() {
       // Kept under CommonApplicationData rather than dataDir, so the backup does not depend on the
       // data folder that is passed in.
       string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRATELIN", "WebProtect");
