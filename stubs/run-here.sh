@@ -31,6 +31,7 @@ mount --bind "$work/resolv.conf" /etc/resolv.conf
 dnsmasq --no-resolv --no-hosts --bind-interfaces --listen-address=127.0.0.2 --user=root \
   --pid-file="$work/dnsmasq.pid" \
   --host-record=www.example.test,192.0.2.10 --host-record=host.corp.example,192.0.2.20
+trap 'kill "$(cat "$work/dnsmasq.pid" 2>/dev/null)" 2>/dev/null || true' EXIT
 
 mkdir "$work/data"
 cp "$top/src/blocklist.txt" "$work/data/"
@@ -48,7 +49,6 @@ done
 
 rc=0
 "${@:-bash}" || rc=$?
-kill -INT "$pid"
+kill -INT "$pid" 2>/dev/null || true
 wait "$pid" || true
-kill "$(cat "$work/dnsmasq.pid")"
 exit $rc
