@@ -231,12 +231,13 @@ namespace BrateLin.WebProtect {
     private bool TryResolve(IPEndPoint resolver, byte[] req, IPEndPoint client, int timeoutMs, string label, UdpClient listener, string cacheKey) {
       try {
         using (var sock = new UdpClient()) {
-          // A single Receive is used, so the first datagram from any sender is relayed as the
-          // reply.
+          // Only a datagram from the resolver with this query's transaction id is relayed as the
+          // reply; any other is skipped, and each wait for one lasts at most timeoutMs.
           sock.Client.ReceiveTimeout = timeoutMs;
           sock.Send(req, req.Length, resolver);
           var remote = new IPEndPoint(IPAddress.Any, 0);
-          byte[] resp = sock.Receive(ref remote);
+          byte[] resp;
+          do { resp = sock.Receive(ref remote); } while (!remote.Equals(resolver) || resp.Length < 2 || resp[0] != req[0] || resp[1] != req[1]);
           listener.Send(resp, resp.Length, client);
           System.Threading.Interlocked.Increment(ref Forwarded);
           // These two fields are written without synchronisation from pool threads, so a reader

@@ -20,6 +20,10 @@ namespace BrateLin.WebProtect.Tests {
         Assert.Equal(up.LastReply, reply);
         Assert.Equal(new[] { "www.example.test" }, up.Seen);
         Eventually(() => proxy.Forwarded == 1 && proxy.LastResolverOk == "primary");
+
+        up.StrayFirst = true;   // a datagram from another sender, or with another id, is not the reply
+        reply = Ask(port, Query(0x5678, "www.example.test", 1));
+        Assert.Equal(up.LastReply, reply);
         proxy.Stop();
       }
     }

@@ -12,6 +12,8 @@ namespace BrateLin.WebProtect.Tests {
   internal sealed class FakeResolver : IDisposable {
     private readonly UdpClient _sock;
     public volatile bool Answering;
+    /// <summary>Before each answer, sends another address from another sender, then the answer with another id.</summary>
+    public volatile bool StrayFirst;
     public readonly ConcurrentQueue<string> Seen = new ConcurrentQueue<string>();
     public byte[] LastReply;
 
@@ -28,6 +30,11 @@ namespace BrateLin.WebProtect.Tests {
             var reply = new byte[q.Length + 32];
             int n = DnsPacket.MakeARecordReply(q, q.Length, new byte[] { 192, 0, 2, 1 }, reply);
             Array.Resize(ref reply, n);
+            if (StrayFirst) {
+              reply[n - 1] ^= 0xFF;
+              using (var other = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.23"), 0))) other.Send(reply, n, from);
+              reply[n - 1] ^= 0xFF; reply[0] ^= 0xFF; _sock.Send(reply, n, from); reply[0] ^= 0xFF;
+            }
             LastReply = reply;
             _sock.Send(reply, n, from);
           }
