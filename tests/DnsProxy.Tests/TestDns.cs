@@ -25,6 +25,8 @@ namespace BrateLin.WebProtect.Tests {
           while (true) {
             var from = new IPEndPoint(IPAddress.Any, 0);
             byte[] q = _sock.Receive(ref from);
+            // On Linux a proxy that a test stopped may forward an empty datagram from its closed listener.
+            if (q.Length == 0) continue;
             Seen.Enqueue(DnsPacket.TryReadFirstQName(q, q.Length));
             if (!Answering) continue;
             var reply = new byte[q.Length + 32];
@@ -47,6 +49,10 @@ namespace BrateLin.WebProtect.Tests {
 
   internal static class TestDns {
     private static int _nextPort = 15300;
+
+    // A stopped proxy may still forward an empty datagram (see FakeResolver) and hold pool threads
+    // for seconds on it; two cores start the pool with two threads, so it starts wider.
+    static TestDns() { ThreadPool.SetMinThreads(32, 32); }
 
     /// <summary>A query for one name and type, with RD set.</summary>
     public static byte[] Query(ushort id, string name, ushort type) {
