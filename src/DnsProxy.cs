@@ -117,10 +117,9 @@ namespace BrateLin.WebProtect {
           var ep = new IPEndPoint(IPAddress.Any, 0);
           byte[] req = listener.Receive(ref ep);
           System.Threading.Interlocked.Increment(ref Queries);
-          // The closure gets its own copy of the endpoint, so each work item replies to the client
-          // that sent that packet.
-          var clientCopy = ep;
-          System.Threading.ThreadPool.QueueUserWorkItem(_ => Handle(req, clientCopy, listener));
+          // ep is declared inside the loop, so each work item replies to the client that sent
+          // that packet.
+          System.Threading.ThreadPool.QueueUserWorkItem(_ => Handle(req, ep, listener));
         } catch (SocketException) { if (!_running) break; }
         catch (System.ObjectDisposedException) { break; }
         catch (System.Exception ex) { OnError?.Invoke("recv: " + ex.Message); }
@@ -151,9 +150,7 @@ namespace BrateLin.WebProtect {
           // built here.
           ushort ssType = DnsPacket.TryReadFirstQType(req, req.Length);
           // The extra 32 bytes leave room for the answer record appended after the question.
-          int cap = req.Length + 32;
-          var buf = new byte[cap];
-          // AAAA queries get an empty reply so only the safe A record is used.
+          var buf = new byte[req.Length + 32];
           int written = ssType == 28
               ? DnsPacket.MakeEmptyReply(req, req.Length, buf)
               : DnsPacket.MakeARecordReply(req, req.Length, safeIp.GetAddressBytes(), buf);
